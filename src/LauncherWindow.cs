@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 public class LauncherWindow : Form
@@ -102,8 +103,7 @@ public class LauncherWindow : Form
         busy = true; verified = false; play.Enabled = false; check.Enabled = false;
         try
         {
-            var f = full;
-            string final = await System.Threading.Tasks.Task.Run(delegate { return UpdateCore.Update(root, SigningKey.Public, new Action<string, int>(Report), new Func<bool>(Running), f); });
+            string final = await Task.Run(delegate { return UpdateCore.Update(root, SigningKey.Public, Report, Running, full); });
             // Play can only be enabled after Update returns without throwing.
             status.Text = final; progress.Value = 100; verified = true;
         }
