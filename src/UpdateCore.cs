@@ -256,7 +256,7 @@ public static class UpdateCore
         {
             report("Recherche de mise à jour…", 0);
             byte[] bytes = Fetch(client, new Uri(ManifestUrl), 16 * 1024 * 1024);
-            byte[] signature = Convert.FromBase64String(Encoding.ASCII.GetString(Fetch(client, new Uri("https://launcher-host.example/updates/windows/manifest.json.sig"), 4096)).Trim());
+            byte[] signature = Convert.FromBase64String(Encoding.ASCII.GetString(Fetch(client, new Uri(ManifestUrl + ".sig"), 4096)).Trim());
             return UpdateVerified(root, key, bytes, signature, report, clientRunning, full, (uri, dest, f) =>
             {
                 HttpResponseMessage response = client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult();
