@@ -22,11 +22,11 @@ public static class UpdateCore
     /// Top-level folders a nested manifest path may start with; matching ignores case like Windows
     /// paths.
     /// </summary>
-    static readonly HashSet<string> Roots = new HashSet<string>(new[] { "audio", "clips", "css", "data", "fonts", "js", "loadingbanners", "modules", "styles", "svg" }, StringComparer.OrdinalIgnoreCase);
+    static readonly HashSet<string> TopFolders = new HashSet<string>(new[] { "audio", "clips", "css", "data", "fonts", "js", "loadingbanners", "modules", "styles", "svg" }, StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// The only file names allowed directly in the client root.
     /// </summary>
-    static readonly HashSet<string> Names = new HashSet<string>(new[] { "Emperor.exe", "loader.swf", "preloader.swf", "loadingbanners.xml", "config.xml" }, StringComparer.OrdinalIgnoreCase);
+    static readonly HashSet<string> RootFiles = new HashSet<string>(new[] { "Emperor.exe", "loader.swf", "preloader.swf", "loadingbanners.xml", "config.xml" }, StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Maps a manifest path to a full path under root and throws on anything that could land
@@ -49,7 +49,7 @@ public static class UpdateCore
             if (reserved == "CON" || reserved == "PRN" || reserved == "AUX" || reserved == "NUL" || Regex.IsMatch(reserved, "^(COM|LPT)[1-9]$")) throw new InvalidDataException("Nom Windows réservé.");
         }
         // A single segment must be a known root file; deeper paths must start in a known folder.
-        if (!(parts.Length == 1 ? Names.Contains(parts[0]) : Roots.Contains(parts[0]))) throw new InvalidDataException("Ce fichier ne fait pas partie du client.");
+        if (!(parts.Length == 1 ? RootFiles.Contains(parts[0]) : TopFolders.Contains(parts[0]))) throw new InvalidDataException("Ce fichier ne fait pas partie du client.");
         // The trailing separator stops a sibling such as "C:\game2" from passing a prefix test
         // against "C:\game".
         string baseFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
