@@ -43,9 +43,9 @@ public static class VerificationCache
             if (envelope == null || envelope.payload == null || Digest(Encoding.UTF8.GetBytes(envelope.payload)) != envelope.sha256) return null;
             VerifiedCache cache = UpdateCore.Json.Deserialize<VerifiedCache>(envelope.payload);
             if (cache == null || cache.schema != 1 || cache.version != m.version || cache.revision != m.revision || cache.manifest != fingerprint || cache.files == null || cache.files.Length != m.files.Length) return null;
-            Dictionary<string, CachedFile> values = cache.files.ToDictionary(f => f.path, StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, CachedFile> entries = cache.files.ToDictionary(f => f.path, StringComparer.OrdinalIgnoreCase);
             // Cached entries must match the manifest exactly, and zero timestamps are refused.
-            foreach (UpdateFile s in m.files) { CachedFile value; if (!values.TryGetValue(s.path, out value) || value.sha256 != s.sha256 || value.size != s.size || value.modified <= 0 || value.created <= 0) return null; }
+            foreach (UpdateFile f in m.files) { CachedFile entry; if (!entries.TryGetValue(f.path, out entry) || entry.sha256 != f.sha256 || entry.size != f.size || entry.modified <= 0 || entry.created <= 0) return null; }
             return cache;
         }
         catch { return null; }
